@@ -79,23 +79,25 @@ public class TcpServerTests {
     [Fact]
     public void RendersOneImagePerPoseAndMovesTheObject() {
         cube.transform.position = new Vector3(0, 7, 0);
-        NetworkStream stream = Connect(11001);
-        Send(stream, "2,4,3,5,6,%", 1, 2, 3, 4, 10, 20);
-        byte[] reply = Reply(stream, 2 * 4 * 3 * 3);
-        AssertPainted(reply, 0, 36, 1, 3, 10);
-        AssertPainted(reply, 36, 72, 2, 4, 20);
-        Assert.Equal(new Vector3(5, 7, 6), cube.transform.position);
+        using (NetworkStream stream = Connect(11001)) {
+            Send(stream, "2,4,3,5,6,%", 1, 2, 3, 4, 10, 20);
+            byte[] reply = Reply(stream, 2 * 4 * 3 * 3);
+            AssertPainted(reply, 0, 36, 1, 3, 10);
+            AssertPainted(reply, 36, 72, 2, 4, 20);
+            Assert.Equal(new Vector3(5, 7, 6), cube.transform.position);
+        }
     }
 
     [Fact]
     public void MalformedHeadersGetNoReply() {
-        NetworkStream stream = Connect(11001);
-        foreach (string header in new string[] { "two,4,3,%", "1,0,3,%", "1,4,3,1,2,3,4,%" }) {
-            Send(stream, header, 1, 2, 3);
-            AssertNoReply(stream);
+        using (NetworkStream stream = Connect(11001)) {
+            foreach (string header in new string[] { "two,4,3,%", "1,0,3,%", "1,4,3,1,2,3,4,%" }) {
+                Send(stream, header, 1, 2, 3);
+                AssertNoReply(stream);
+            }
+            Send(stream, "1,4,3,%", 1, 2, 3);
+            AssertPainted(Reply(stream, 4 * 3 * 3), 0, 36, 1, 2, 3);
         }
-        Send(stream, "1,4,3,%", 1, 2, 3);
-        AssertPainted(Reply(stream, 4 * 3 * 3), 0, 36, 1, 2, 3);
     }
 
     [Fact]
@@ -108,9 +110,10 @@ public class TcpServerTests {
     public void ExampleServesOnThePortGiven() {
         Process host = Process.Start(new ProcessStartInfo("mono", "\"" + new Uri(typeof(Host).Assembly.CodeBase).LocalPath + "\" 11002") { UseShellExecute = false });
         try {
-            NetworkStream stream = Connect(11002);
-            Send(stream, "1,4,3,%", 8, 9, 10);
-            AssertPainted(Reply(stream, 4 * 3 * 3, false), 0, 36, 8, 9, 10);
+            using (NetworkStream stream = Connect(11002)) {
+                Send(stream, "1,4,3,%", 8, 9, 10);
+                AssertPainted(Reply(stream, 4 * 3 * 3, false), 0, 36, 8, 9, 10);
+            }
         }
         finally {
             host.Kill();
