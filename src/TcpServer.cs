@@ -179,9 +179,9 @@ public class TcpServer : MonoBehaviour {
             // Only x and z are set from the request. Each object keeps its current height.
             objectsToMove[i].transform.position = new Vector3(objectx_y[i*2], objectsToMove[i].transform.position.y, objectx_y[i*2+1]);
         }
-        // The render texture and readback texture are created on the first render only. They take
-        // their size from the request active at that moment.
-        if(renderTexture == null) {
+        // The render texture and readback texture are made anew when the requested size differs
+        // from theirs.
+        if(renderTexture == null || renderTexture.width != resWidth || renderTexture.height != resHeight) {
             rect = new Rect(0, 0, resWidth, resHeight);
             renderTexture = new RenderTexture(resWidth, resHeight, 24);
             screenShot =  new Texture2D(resWidth, resHeight, TextureFormat.RGB24, false);

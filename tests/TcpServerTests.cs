@@ -101,6 +101,16 @@ public class TcpServerTests {
     }
 
     [Fact]
+    public void LaterRequestOfAnotherSizeGetsThatSize() {
+        using (NetworkStream stream = Connect(11001)) {
+            Send(stream, "2,4,3,%", 1, 2, 3, 4, 5, 6);
+            Reply(stream, 2 * 4 * 3 * 3);
+            Send(stream, "1,8,6,%", 7, 8, 9);
+            AssertPainted(Reply(stream, 8 * 6 * 3), 0, 144, 7, 8, 9);
+        }
+    }
+
+    [Fact]
     public void ScreenShotNameHoldsSizeTimeAndNumber() {
         Assert.Matches("^" + Regex.Escape(Application.dataPath) + @"/screenshots/screen_4x3_\d{4}-\d\d-\d\d_\d\d-\d\d-\d\d_7\.png$",
                        TcpServer.ScreenShotName(4, 3, 7));
