@@ -113,9 +113,9 @@ public class TcpServer : MonoBehaviour {
                                 || poseBytes > requestedImages * 3 * sizeof(float)) {
                                 continue;
                             }
-                            // The object count comes from the header field count. Seven fields
-                            // give (7 - 4) / 2 = 1 object.
-                            int requestedToMove = (first_positions.Length - 4)/2;
+                            // The object count comes from the header field count. Five fields
+                            // give (5 - 3) / 2 = 1 object, and so do six with a comma before '%'.
+                            int requestedToMove = (first_positions.Length - 3)/2;
                             if (requestedToMove > objectsToMove.Length) {
                                 continue;
                             }

@@ -111,6 +111,16 @@ public class TcpServerTests {
     }
 
     [Fact]
+    public void OneObjectWithoutTrailingCommaIsMoved() {
+        using (NetworkStream stream = Connect(11001)) {
+            Send(stream, "1,4,3,5.5,6.5%", 1, 2, 3);
+            Reply(stream, 4 * 3 * 3);
+            Assert.Equal(5.5f, cube.transform.position.x);
+            Assert.Equal(6.5f, cube.transform.position.z);
+        }
+    }
+
+    [Fact]
     public void ScreenShotNameHoldsSizeTimeAndNumber() {
         Assert.Matches("^" + Regex.Escape(Application.dataPath) + @"/screenshots/screen_4x3_\d{4}-\d\d-\d\d_\d\d-\d\d-\d\d_7\.png$",
                        TcpServer.ScreenShotName(4, 3, 7));
