@@ -89,14 +89,21 @@ public class TcpServer : MonoBehaviour {
 
                         int sep_pos = -1;
                         int length;
-                        while((length = stream.Read(bytes, 0, bytes.Length)) != 0) {
-                            // Only the bytes from this read are searched. A request whose '%' or
-                            // pose data arrives in a later read is never joined to the earlier
-                            // part, and a read without '%' is dropped.
-                            sep_pos = Array.IndexOf(bytes, seperator_byte, 0, length);
+                        int filled = 0;
+                        while((length = stream.Read(bytes, filled, bytes.Length - filled)) != 0) {
+                            // The bytes of a request are kept in the buffer, read by read, until the
+                            // '%' and all its pose bytes are in. Bytes with no '%' in a full buffer
+                            // are dropped, and so is a rejected request.
+                            filled += length;
+                            sep_pos = Array.IndexOf(bytes, seperator_byte, 0, filled);
                             if (sep_pos < 0) {
+                                if (filled == bytes.Length) {
+                                    filled = 0;
+                                }
                                 continue;
                             }
+                            length = filled;
+                            filled = 0;
                             string[] first_positions = Encoding.ASCII.GetString(bytes, 0, sep_pos).Split(',');
                             int requestedImages, requestedWidth, requestedHeight;
                             if (first_positions.Length < 3
@@ -107,10 +114,15 @@ public class TcpServer : MonoBehaviour {
                                 continue;
                             }
                             int poseBytes = length - sep_pos - 1;
-                            // Limits the pose block to what one buffer can hold: 6192 / 12 = 516
-                            // images at most. This also keeps numImages * 3 * 4 from overflowing.
-                            if (requestedImages > bytes.Length / (3 * sizeof(float))
+                            // Limits the pose block to the room left in the buffer after the header,
+                            // for example (6192 - 7) / 12 = 515 images after `1,4,3,%`. This also
+                            // keeps numImages * 3 * 4 from overflowing.
+                            if (requestedImages > (bytes.Length - sep_pos - 1) / (3 * sizeof(float))
                                 || poseBytes > requestedImages * 3 * sizeof(float)) {
+                                continue;
+                            }
+                            if (poseBytes < requestedImages * 3 * sizeof(float)) {
+                                filled = length;
                                 continue;
                             }
                             // The object count comes from the header field count. Five fields

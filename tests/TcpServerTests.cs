@@ -111,6 +111,16 @@ public class TcpServerTests {
     }
 
     [Fact]
+    public void RequestOverSeveralReadsIsJoined() {
+        using (NetworkStream stream = Connect(11001)) {
+            Send(stream, "1,4,3,%");
+            AssertNoReply(stream);
+            Send(stream, "", 11, 12, 13);
+            AssertPainted(Reply(stream, 4 * 3 * 3), 0, 36, 11, 12, 13);
+        }
+    }
+
+    [Fact]
     public void OneObjectWithoutTrailingCommaIsMoved() {
         using (NetworkStream stream = Connect(11001)) {
             Send(stream, "1,4,3,5.5,6.5%", 1, 2, 3);
