@@ -57,6 +57,8 @@ public class TcpServer : MonoBehaviour {
 
     private void OnDestroy() {
         tcpListenerThread.Abort();
+        // Stopping the listener frees the port for the next start.
+        tcpListener.Stop();
     }
 
     /// <summary>

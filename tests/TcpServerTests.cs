@@ -8,8 +8,8 @@ using System.Threading;
 using Xunit;
 
 /// <summary>
-/// The scene is the example's, started once on 11001: the listener is never stopped, so all tests
-/// share it. A test calls Update as the host does while it waits for a reply.
+/// The scene is the example's, started on 11001 and shared by all tests. A test calls Update as
+/// the host does while it waits for a reply.
 /// </summary>
 public class TcpServerTests {
     private static readonly TcpServer server = StartScene();
@@ -107,6 +107,17 @@ public class TcpServerTests {
             Reply(stream, 2 * 4 * 3 * 3);
             Send(stream, "1,8,6,%", 7, 8, 9);
             AssertPainted(Reply(stream, 8 * 6 * 3), 0, 144, 7, 8, 9);
+        }
+    }
+
+    [Fact]
+    public void RestartedServerListensOnTheSamePort() {
+        Connect(11001).Close();
+        Host.Call(server, "OnDestroy");
+        Host.Call(server, "Start");
+        using (NetworkStream stream = Connect(11001)) {
+            Send(stream, "1,4,3,%", 1, 2, 3);
+            AssertPainted(Reply(stream, 4 * 3 * 3), 0, 36, 1, 2, 3);
         }
     }
 
