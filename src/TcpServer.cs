@@ -27,6 +27,8 @@ public class TcpServer : MonoBehaviour {
     private byte[][] images;
     private int numImages;
     private bool sendMessage;
+    // Guards the request fields and sendMessage between the listener thread and the main thread.
+    private object requestLock = new object();
     private float[] xytheta;
 
 
@@ -66,9 +68,14 @@ public class TcpServer : MonoBehaviour {
     /// and the rendering and reply happen here.
     /// </summary>
     void Update() {
-        if (sendMessage) {
-            SendMessage();
-            sendMessage = false;
+        lock (requestLock) {
+            if (sendMessage) {
+                // The flag is cleared first, so a reply that fails is not tried again every frame.
+                // The listener thread, woken here, sets the next request once the reply is sent.
+                sendMessage = false;
+                Monitor.Pulse(requestLock);
+                SendMessage();
+            }
         }
     }
 
@@ -134,9 +141,10 @@ public class TcpServer : MonoBehaviour {
                                 continue;
                             }
                             bool positionsValid = true;
+                            float[] positions = new float[objectx_y.Length];
                             for (int i = 0; i < requestedToMove*2; i = i + 2) {
-                                if (!float.TryParse(first_positions[i+3], numberFlags, System.Globalization.CultureInfo.CurrentCulture, out objectx_y[i])
-                                    || !float.TryParse(first_positions[i+4], numberFlags, System.Globalization.CultureInfo.CurrentCulture, out objectx_y[i+1])) {
+                                if (!float.TryParse(first_positions[i+3], numberFlags, System.Globalization.CultureInfo.CurrentCulture, out positions[i])
+                                    || !float.TryParse(first_positions[i+4], numberFlags, System.Globalization.CultureInfo.CurrentCulture, out positions[i+1])) {
                                     positionsValid = false;
                                     break;
                                 }
@@ -145,15 +153,23 @@ public class TcpServer : MonoBehaviour {
                                 continue;
                             }
                             // Shared fields are set only after the whole request has been checked,
-                            // so a rejected request leaves the previous one in place.
-                            numImages = requestedImages;
-                            resWidth = requestedWidth;
-                            resHeight = requestedHeight;
-                            numToMove = requestedToMove;
-                            xytheta = new float[numImages * 3];
-                            Buffer.BlockCopy(bytes, sep_pos+1, xytheta, 0, poseBytes);
-                            Debug.Log(String.Format("Sending {0} images of size {1}x{2}", numImages, resWidth, resHeight));
-                            sendMessage = true;
+                            // so a rejected request leaves the previous one in place. They are set
+                            // under the lock once the previous request has been sent, so none is
+                            // lost or changed while it is rendered.
+                            lock (requestLock) {
+                                while (sendMessage) {
+                                    Monitor.Wait(requestLock);
+                                }
+                                objectx_y = positions;
+                                numImages = requestedImages;
+                                resWidth = requestedWidth;
+                                resHeight = requestedHeight;
+                                numToMove = requestedToMove;
+                                xytheta = new float[numImages * 3];
+                                Buffer.BlockCopy(bytes, sep_pos+1, xytheta, 0, poseBytes);
+                                Debug.Log(String.Format("Sending {0} images of size {1}x{2}", numImages, resWidth, resHeight));
+                                sendMessage = true;
+                            }
                         }
                     }
                 }

@@ -111,6 +111,19 @@ public class TcpServerTests {
     }
 
     [Fact]
+    public void RequestSentBeforeTheLastReplyIsAnswered() {
+        using (NetworkStream stream = Connect(11001)) {
+            Send(stream, "1,4,3,%", 1, 2, 3);
+            Thread.Sleep(100);
+            Send(stream, "1,4,3,%", 4, 5, 6);
+            Thread.Sleep(100);
+            byte[] reply = Reply(stream, 2 * 4 * 3 * 3);
+            AssertPainted(reply, 0, 36, 1, 2, 3);
+            AssertPainted(reply, 36, 72, 4, 5, 6);
+        }
+    }
+
+    [Fact]
     public void RestartedServerListensOnTheSamePort() {
         Connect(11001).Close();
         Host.Call(server, "OnDestroy");
