@@ -92,86 +92,92 @@ public class TcpServer : MonoBehaviour {
             var numberFlags = System.Globalization.NumberStyles.Float
                 | System.Globalization.NumberStyles.Number;
             while (true) {
-                using (connectedTcpClient = tcpListener.AcceptTcpClient()) {
+                try {
+                    using (connectedTcpClient = tcpListener.AcceptTcpClient()) {
                      
-                    using (NetworkStream stream = connectedTcpClient.GetStream()){
+                        using (NetworkStream stream = connectedTcpClient.GetStream()){
 
-                        int sep_pos = -1;
-                        int length;
-                        int filled = 0;
-                        while((length = stream.Read(bytes, filled, bytes.Length - filled)) != 0) {
-                            // The bytes of a request are kept in the buffer, read by read, until the
-                            // '%' and all its pose bytes are in. Bytes with no '%' in a full buffer
-                            // are dropped, and so is a rejected request.
-                            filled += length;
-                            sep_pos = Array.IndexOf(bytes, seperator_byte, 0, filled);
-                            if (sep_pos < 0) {
-                                if (filled == bytes.Length) {
-                                    filled = 0;
+                            int sep_pos = -1;
+                            int length;
+                            int filled = 0;
+                            while((length = stream.Read(bytes, filled, bytes.Length - filled)) != 0) {
+                                // The bytes of a request are kept in the buffer, read by read, until the
+                                // '%' and all its pose bytes are in. Bytes with no '%' in a full buffer
+                                // are dropped, and so is a rejected request.
+                                filled += length;
+                                sep_pos = Array.IndexOf(bytes, seperator_byte, 0, filled);
+                                if (sep_pos < 0) {
+                                    if (filled == bytes.Length) {
+                                        filled = 0;
+                                    }
+                                    continue;
                                 }
-                                continue;
-                            }
-                            length = filled;
-                            filled = 0;
-                            string[] first_positions = Encoding.ASCII.GetString(bytes, 0, sep_pos).Split(',');
-                            int requestedImages, requestedWidth, requestedHeight;
-                            if (first_positions.Length < 3
-                                || !Int32.TryParse(first_positions[0], out requestedImages)
-                                || !Int32.TryParse(first_positions[1], out requestedWidth)
-                                || !Int32.TryParse(first_positions[2], out requestedHeight)
-                                || requestedImages < 0 || requestedWidth <= 0 || requestedHeight <= 0) {
-                                continue;
-                            }
-                            int poseBytes = length - sep_pos - 1;
-                            // Limits the pose block to the room left in the buffer after the header,
-                            // for example (6192 - 7) / 12 = 515 images after `1,4,3,%`. This also
-                            // keeps numImages * 3 * 4 from overflowing.
-                            if (requestedImages > (bytes.Length - sep_pos - 1) / (3 * sizeof(float))
-                                || poseBytes > requestedImages * 3 * sizeof(float)) {
-                                continue;
-                            }
-                            if (poseBytes < requestedImages * 3 * sizeof(float)) {
-                                filled = length;
-                                continue;
-                            }
-                            // The object count comes from the header field count. Five fields
-                            // give (5 - 3) / 2 = 1 object, and so do six with a comma before '%'.
-                            int requestedToMove = (first_positions.Length - 3)/2;
-                            if (requestedToMove > objectsToMove.Length) {
-                                continue;
-                            }
-                            bool positionsValid = true;
-                            float[] positions = new float[objectx_y.Length];
-                            for (int i = 0; i < requestedToMove*2; i = i + 2) {
-                                if (!float.TryParse(first_positions[i+3], numberFlags, System.Globalization.CultureInfo.CurrentCulture, out positions[i])
-                                    || !float.TryParse(first_positions[i+4], numberFlags, System.Globalization.CultureInfo.CurrentCulture, out positions[i+1])) {
-                                    positionsValid = false;
-                                    break;
+                                length = filled;
+                                filled = 0;
+                                string[] first_positions = Encoding.ASCII.GetString(bytes, 0, sep_pos).Split(',');
+                                int requestedImages, requestedWidth, requestedHeight;
+                                if (first_positions.Length < 3
+                                    || !Int32.TryParse(first_positions[0], out requestedImages)
+                                    || !Int32.TryParse(first_positions[1], out requestedWidth)
+                                    || !Int32.TryParse(first_positions[2], out requestedHeight)
+                                    || requestedImages < 0 || requestedWidth <= 0 || requestedHeight <= 0) {
+                                    continue;
                                 }
-                            }
-                            if (!positionsValid) {
-                                continue;
-                            }
-                            // Shared fields are set only after the whole request has been checked,
-                            // so a rejected request leaves the previous one in place. They are set
-                            // under the lock once the previous request has been sent, so none is
-                            // lost or changed while it is rendered.
-                            lock (requestLock) {
-                                while (sendMessage) {
-                                    Monitor.Wait(requestLock);
+                                int poseBytes = length - sep_pos - 1;
+                                // Limits the pose block to the room left in the buffer after the header,
+                                // for example (6192 - 7) / 12 = 515 images after `1,4,3,%`. This also
+                                // keeps numImages * 3 * 4 from overflowing.
+                                if (requestedImages > (bytes.Length - sep_pos - 1) / (3 * sizeof(float))
+                                    || poseBytes > requestedImages * 3 * sizeof(float)) {
+                                    continue;
                                 }
-                                objectx_y = positions;
-                                numImages = requestedImages;
-                                resWidth = requestedWidth;
-                                resHeight = requestedHeight;
-                                numToMove = requestedToMove;
-                                xytheta = new float[numImages * 3];
-                                Buffer.BlockCopy(bytes, sep_pos+1, xytheta, 0, poseBytes);
-                                Debug.Log(String.Format("Sending {0} images of size {1}x{2}", numImages, resWidth, resHeight));
-                                sendMessage = true;
+                                if (poseBytes < requestedImages * 3 * sizeof(float)) {
+                                    filled = length;
+                                    continue;
+                                }
+                                // The object count comes from the header field count. Five fields
+                                // give (5 - 3) / 2 = 1 object, and so do six with a comma before '%'.
+                                int requestedToMove = (first_positions.Length - 3)/2;
+                                if (requestedToMove > objectsToMove.Length) {
+                                    continue;
+                                }
+                                bool positionsValid = true;
+                                float[] positions = new float[objectx_y.Length];
+                                for (int i = 0; i < requestedToMove*2; i = i + 2) {
+                                    if (!float.TryParse(first_positions[i+3], numberFlags, System.Globalization.CultureInfo.CurrentCulture, out positions[i])
+                                        || !float.TryParse(first_positions[i+4], numberFlags, System.Globalization.CultureInfo.CurrentCulture, out positions[i+1])) {
+                                        positionsValid = false;
+                                        break;
+                                    }
+                                }
+                                if (!positionsValid) {
+                                    continue;
+                                }
+                                // Shared fields are set only after the whole request has been checked,
+                                // so a rejected request leaves the previous one in place. They are set
+                                // under the lock once the previous request has been sent, so none is
+                                // lost or changed while it is rendered.
+                                lock (requestLock) {
+                                    while (sendMessage) {
+                                        Monitor.Wait(requestLock);
+                                    }
+                                    objectx_y = positions;
+                                    numImages = requestedImages;
+                                    resWidth = requestedWidth;
+                                    resHeight = requestedHeight;
+                                    numToMove = requestedToMove;
+                                    xytheta = new float[numImages * 3];
+                                    Buffer.BlockCopy(bytes, sep_pos+1, xytheta, 0, poseBytes);
+                                    Debug.Log(String.Format("Sending {0} images of size {1}x{2}", numImages, resWidth, resHeight));
+                                    sendMessage = true;
+                                }
                             }
                         }
                     }
+                }
+                catch (System.IO.IOException ioException) {
+                    // A client that resets its connection ends only its own session.
+                    Debug.Log("IOException " + ioException.ToString());
                 }
             }
         }
@@ -199,6 +205,13 @@ public class TcpServer : MonoBehaviour {
         }
         catch (SocketException socketException) {
             Debug.Log("Socket exception: " + socketException);
+        }
+        catch (System.IO.IOException ioException) {
+            Debug.Log("IO exception: " + ioException);
+        }
+        catch (ObjectDisposedException objectDisposedException) {
+            // The client left before its reply.
+            Debug.Log("Object disposed exception: " + objectDisposedException);
         }
     }
 

@@ -124,6 +124,24 @@ public class TcpServerTests {
     }
 
     [Fact]
+    public void ClientsThatLeaveDoNotStopTheServer() {
+        using (NetworkStream stream = Connect(11001)) {
+            Send(stream, "1,4,3,%", 1, 2, 3);
+        }
+        Thread.Sleep(100);
+        Host.Call(server, "Update");
+        TcpClient reset = new TcpClient("127.0.0.1", 11001);
+        Thread.Sleep(100);
+        reset.LingerState = new LingerOption(true, 0);
+        reset.Client.Close();
+        Thread.Sleep(100);
+        using (NetworkStream stream = Connect(11001)) {
+            Send(stream, "1,4,3,%", 4, 5, 6);
+            AssertPainted(Reply(stream, 4 * 3 * 3), 0, 36, 4, 5, 6);
+        }
+    }
+
+    [Fact]
     public void RestartedServerListensOnTheSamePort() {
         Connect(11001).Close();
         Host.Call(server, "OnDestroy");
