@@ -245,8 +245,7 @@ public class TcpServer : MonoBehaviour {
             RenderTexture.active = null;
             // With RGB24, each image is width * height * 3 bytes, for example 64 * 48 * 3 = 9216.
             // Images are written back to back with no separator.
-            byte[] bytes = screenShot.GetRawTextureData();
-            images[i] = bytes;
+            images[i] = screenShot.GetRawTextureData();
         }
     }
 }
